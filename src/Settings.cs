@@ -24,6 +24,8 @@ namespace RdpScreenWall
         public AppConfig()
         {
             Connections = new List<ConnectionConfig>();
+            ResolutionWidth = 1920;
+            ResolutionHeight = 1080;
         }
     }
 
