@@ -254,7 +254,7 @@ namespace RdpScreenWall
         {
             AppConfig config = new AppConfig
             {
-                Layout = wallLayout.Rows + "x" + wallLayout.Cols,
+                Layout = LayoutBox.Text,
                 LayoutRows = wallLayout.Rows,
                 LayoutCols = wallLayout.Cols,
                 FixedResolution = FixedResolutionBox.Checked,
