@@ -118,18 +118,16 @@ namespace RdpScreenWall
             else if (message.StartsWith("OnDisconnected") || message.StartsWith("OnFatalError"))
             {
                 bool failedTry = active && !loggedIn;
-                active = false;
-                if (!failedTry) return;
-                if (profileIndex + 1 < Profiles.Length)
+                if (failedTry && profileIndex + 1 < Profiles.Length)
                 {
                     profileIndex++;
-                    // The next try starts after the control has finished raising this event.
-                    BeginInvoke((MethodInvoker)StartTry);
+                    // The next try starts after the control has finished raising this event,
+                    // unless the tile was disconnected in between.
+                    BeginInvoke((MethodInvoker)delegate { if (active) StartTry(); });
+                    return;
                 }
-                else
-                {
-                    Fail(message);
-                }
+                active = false;
+                if (failedTry) Fail(message);
             }
         }
 
