@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Xml.Serialization;
-using Microsoft.Win32;
 using System.Windows.Forms;
 
 namespace RdpScreenWall
